@@ -452,12 +452,12 @@ namespace plugins {
 
         /// <summary>
         /// Reads one return-file line by zero-based inclusive ranges. The NFS-e number is
-        /// characters 22..26 (5) followed by 4..14 (11), so it is 16 characters long. The RPS
+        /// characters 22..25 (the year, 4) followed by 4..14 (11), so it is 15 characters long. The RPS
         /// number and series use the same positions the lookup compares against.
         /// </summary>
         private static Nota preencheDadosNota(string sLinha) {
             Nota nota = new Nota();
-            nota.numeroNFSe = sLinha.Substring(22, (26 - 22 + 1)) + sLinha.Substring(4, (14 - 4 + 1));
+            nota.numeroNFSe = sLinha.Substring(22, (25 - 22 + 1)) + sLinha.Substring(4, (14 - 4 + 1));
             nota.codigoAutenticidade = "0";
             nota.dataEmissao = sLinha.Substring(16, (25 - 16 + 1));
             nota.horaEmissao = sLinha.Substring(27, (34 - 27 + 1));
@@ -592,6 +592,8 @@ namespace plugins {
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             Log.WriteLine("plugin_prefeituramoderna BeltaroEnviarLoteRpsSincrono " + VERSAO);
+
+            resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         /// <summary>
