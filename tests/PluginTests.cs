@@ -47,7 +47,7 @@ namespace tests {
             envio.ConsultarLoteRpsEnvio.Protocolo = protocolo;
             envio.Arquivo = arquivos;
             string resposta = "";
-            new plugins.plugin_prefeituramoderna().BeltaroConsultarLoteRps(envio, pasta, null, ref resposta);
+            plugin.BeltaroConsultarLoteRps(envio, pasta, null, ref resposta);
             return resposta;
         }
 
