@@ -117,8 +117,8 @@ namespace plugins {
         /// <summary>
         /// Builds the description field, always exactly 2000 characters: one
         /// "~HR~qty~text~unit~total" block per matching service item, then "~", then the RPS
-        /// observation and values. Longer text is cut at 2000 characters; shorter text is padded
-        /// with spaces.
+        /// observation and values. Line breaks become spaces, so the record stays on one line.
+        /// Longer text is cut at 2000 characters; shorter text is padded with spaces.
         /// </summary>
         private string Discriminacao(BeltaroEnviarLoteRpsEnvio envio, string psSerie, string psNumero)
         {
@@ -164,6 +164,8 @@ namespace plugins {
                     }
                 }
             }
+
+            sDiscriminacao = sDiscriminacao.Replace('\r', ' ').Replace('\n', ' ');
 
             if (sDiscriminacao.Length > 2000)
             {
@@ -316,7 +318,7 @@ namespace plugins {
                             num(plugin_prefeituramoderna.Municipio.Pesquisa(envio.ComplementoRps[iItem].NomeMunicipioTomador,
                                                                                     infServico.Tomador.Endereco.Uf,
                                                                                     infServico.Tomador.Endereco.CodigoMunicipio), 15) +
-                            infServico.Tomador.Endereco.Uf +
+                            alfa(infServico.Tomador.Endereco.Uf, 2) +
                             num(infServico.Tomador.Endereco.Cep, 8) +
                             alfa(infServico.Tomador.Contato.Email, 80) +
                             alfa(infServico.Tomador.Contato.Telefone, 11) +

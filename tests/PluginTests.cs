@@ -69,6 +69,9 @@ namespace tests {
             // With codes that match no municipality, the codes come from the list by name and UF.
             envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio = 0;
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio = 0;
+            // A description on two lines and a taker without UF still give one line of the same width.
+            envio.ComplementoServicos[0].Servico.Discriminacao = "Desenvolvimento\r\nde sistemas";
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = null;
 
             string[] linhas = EnviaLinhas(envio);
 
@@ -79,6 +82,7 @@ namespace tests {
             Assert.Equal("01" + "000000000000002" + "00001", linhas[1].Substring(56, 22));
             Assert.Equal("13/12/2026", linhas[0].Substring(79, 10));
             Assert.Equal("0000000000950,00", linhas[0].Substring(110, 16));
+            Assert.Contains("~Desenvolvimento  de sistemas~", linhas[0]);
             Assert.Equal("000000004115200", linhas[0].Substring(2197, 15));
             Assert.Equal("Prestadora de Servi os Exemplo Ltda", linhas[0].Substring(2258, 35));
         }
