@@ -493,9 +493,10 @@ namespace plugins {
               if (arlMunicipios != null) return;
 
               StreamReader tArq = new StreamReader("municipios_prefeituramoderna.txt" );
-              arlMunicipios = new ArrayList();
+              ArrayList lista = new ArrayList();
 
               string linha;
+              using (tArq)
               while ((linha = tArq.ReadLine()) != null) {
                  string[] items = linha.Split (' ');
                  if (items.Length < 2) {
@@ -508,10 +509,10 @@ namespace plugins {
                  }
                  m.nome = m.nome.Trim ();
                  m.uf = items [items.Length - 1].Trim().ToUpper();
-                 arlMunicipios.Add (m);
+                 lista.Add (m);
               }
 
-              tArq.Close ();
+              arlMunicipios = lista;
             }
 
             /// <summary>
@@ -561,12 +562,12 @@ namespace plugins {
             }
 
             // Every call writes the same temporario.txt in the shared folder.
-            StreamWriter arqTempNFSE = new StreamWriter(url + @"\temporario.txt");
+            using (StreamWriter arqTempNFSE = new StreamWriter(url + @"\temporario.txt"))
+            {
+                plugin_prefeituramoderna.Municipio.Carrega();
 
-            plugin_prefeituramoderna.Municipio.Carrega();
-
-            MontaRegistro(arqTempNFSE, envio);
-            arqTempNFSE.Close();
+                MontaRegistro(arqTempNFSE, envio);
+            }
                
             // The batch goes to temporario.txt first and is then read back. The ASCII round trip
             // turns every non-ASCII character, such as accented letters, into '?'. Those marks and
@@ -656,6 +657,7 @@ namespace plugins {
                     // every time.
                     ExtraiSerieNumRpsProtocolo (envio.ConsultarLoteRpsEnvio.Protocolo, ref numero, ref serie);
 
+                    using (arqRead)
                     while ((sLinha = arqRead.ReadLine()) != null)
                     {
                         // Offsets 58 and 73 are zero-based and match the record that MontaRegistro
@@ -672,7 +674,6 @@ namespace plugins {
                         }
                     }
 
-                    arqRead.Close();
                     // Runs after every file that was read, whether or not the RPS was found in it.
                     // When it was found, this text is not used because resposta is already set.
                     retornoConsultarLoteErro("<Mensagem>O RPS de série.número " + serie + "." + numero + ", não foi encontrado no arquivo " + arquivos[numArquivo] + "!</Mensagem><Correcao>Pesquise novamente esse RPS em outro arquivo</Correcao>");
