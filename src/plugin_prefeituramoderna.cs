@@ -225,11 +225,11 @@ namespace plugins {
         {
             if (piCodMunicipioServico == piCodMunicipioPrestador)
             {
-                return num(plugin_prefeituramoderna.Municipio.Pesquisa(psMunicipioPrestador, psUfPrestador, piCodMunicipioServico), 15);
+                return num(Municipio.Pesquisa(psMunicipioPrestador, psUfPrestador, piCodMunicipioServico), 15);
             }
             else
             {
-                return num(plugin_prefeituramoderna.Municipio.Pesquisa(psMunicipioTomador, psUfTomador, piCodMunicipioServico), 15);
+                return num(Municipio.Pesquisa(psMunicipioTomador, psUfTomador, piCodMunicipioServico), 15);
             }
         }
 
@@ -301,9 +301,9 @@ namespace plugins {
                             alfa(envio.ComplementoLote.DadosPrestador.Endereco.Numero, 10) +
                             alfa(envio.ComplementoLote.DadosPrestador.Endereco.Complemento, 60) +
                             alfa(envio.ComplementoLote.DadosPrestador.Endereco.Bairro, 60) +
-                            num(plugin_prefeituramoderna.Municipio.Pesquisa(envio.ComplementoLote.NomeMunicipioPrestador,
-                                                           envio.ComplementoLote.DadosPrestador.Endereco.Uf,
-                                                           envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio), 15) +
+                            num(Municipio.Pesquisa(envio.ComplementoLote.NomeMunicipioPrestador,
+                                                   envio.ComplementoLote.DadosPrestador.Endereco.Uf,
+                                                   envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio), 15) +
                             alfa(envio.ComplementoLote.DadosPrestador.Endereco.Uf, 2) +
                             num(envio.ComplementoLote.DadosPrestador.Endereco.Cep, 8) +
                             alfa(envio.ComplementoLote.DadosPrestador.Contato.Email, 80) +
@@ -315,9 +315,9 @@ namespace plugins {
                             alfa(infServico.Tomador.Endereco.Numero, 10) +
                             alfa(infServico.Tomador.Endereco.Complemento, 60) +
                             alfa(infServico.Tomador.Endereco.Bairro, 60) +
-                            num(plugin_prefeituramoderna.Municipio.Pesquisa(envio.ComplementoRps[iItem].NomeMunicipioTomador,
-                                                                                    infServico.Tomador.Endereco.Uf,
-                                                                                    infServico.Tomador.Endereco.CodigoMunicipio), 15) +
+                            num(Municipio.Pesquisa(envio.ComplementoRps[iItem].NomeMunicipioTomador,
+                                                   infServico.Tomador.Endereco.Uf,
+                                                   infServico.Tomador.Endereco.CodigoMunicipio), 15) +
                             alfa(infServico.Tomador.Endereco.Uf, 2) +
                             num(infServico.Tomador.Endereco.Cep, 8) +
                             alfa(infServico.Tomador.Contato.Email, 80) +
@@ -502,7 +502,7 @@ namespace plugins {
                  if (items.Length < 2) {
                     continue;
                  }
-                 Municipio m = new plugin_prefeituramoderna.Municipio();
+                 Municipio m = new Municipio();
                  m.codigo = int.Parse (items [0]);
                  for (int i = 1; i < items.Length - 1; i++) {
                    m.nome += items [i] + " ";
@@ -564,7 +564,7 @@ namespace plugins {
             // Every call writes the same temporario.txt in the shared folder.
             using (StreamWriter arqTempNFSE = new StreamWriter(url + @"\temporario.txt"))
             {
-                plugin_prefeituramoderna.Municipio.Carrega();
+                Municipio.Carrega();
 
                 MontaRegistro(arqTempNFSE, envio);
             }
@@ -592,7 +592,7 @@ namespace plugins {
             resposta = "<EnviarLoteRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>00</Codigo><Mensagem>Arquivo " + url + @"\" + nomeArquivo + " gerado com sucesso</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
         }
 
-        public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
+        public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             Log.WriteLine("plugin_prefeituramoderna BeltaroEnviarLoteRpsSincrono " + VERSAO);
 
