@@ -391,35 +391,35 @@ namespace plugins {
            public string competencia = "";
         }
 
-        private string retornoConsultaLote(Nota envio, string cnpjPrestador) {
+        private string retornoConsultaLote(Nota nota, string cnpjPrestador) {
         // dataEmissao is parsed with the current culture and rebuilt as "yyyy-MM-ddT" plus the
         // time text, for example "2023-11-04T10:15:00".
-        string dataExecucao = (DateTime.Parse(envio.dataEmissao).Year + "-" + 
-                               DateTime.Parse(envio.dataEmissao).Month.ToString().PadLeft(2, '0') + "-" +
-                               DateTime.Parse(envio.dataEmissao).Day.ToString().PadLeft(2, '0') + "T" +
-                               envio.horaEmissao);
+        string dataExecucao = (DateTime.Parse(nota.dataEmissao).Year + "-" + 
+                               DateTime.Parse(nota.dataEmissao).Month.ToString().PadLeft(2, '0') + "-" +
+                               DateTime.Parse(nota.dataEmissao).Day.ToString().PadLeft(2, '0') + "T" +
+                               nota.horaEmissao);
 
         // With the "retirarZerosRpsSerie" option set to "sim", leading zeros are dropped, so
         // "000000000000123" is answered as "123".
         if (Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpjPrestador, "retirarZerosRpsSerie").Trim().ToLower().Equals("sim")) {
-           envio.numeroRps = envio.numeroRps.TrimStart('0');
-           envio.serieRps = envio.serieRps.TrimStart('0');
+           nota.numeroRps = nota.numeroRps.TrimStart('0');
+           nota.serieRps = nota.serieRps.TrimStart('0');
         }
 
-        envio.competencia = dataExecucao;
+        nota.competencia = dataExecucao;
 
         // Situacao 4 is used for a found RPS; the not-found answer in BeltaroConsultarLoteRps uses
         // 2.
         return ("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao>" + 
           "<ListaNfse><CompNfse><Nfse><InfNfse>" +
-          "<Numero>" + envio.numeroNFSe + "</Numero>" +
-          "<CodigoVerificacao>" + envio.codigoAutenticidade + "</CodigoVerificacao>" +
+          "<Numero>" + nota.numeroNFSe + "</Numero>" +
+          "<CodigoVerificacao>" + nota.codigoAutenticidade + "</CodigoVerificacao>" +
           "<DataEmissao>" + dataExecucao + "</DataEmissao>" +
           "<DeclaracaoPrestacaoServico>" +
           "<InfDeclaracaoPrestacaoServico>" +
-          "<Rps><IdentificacaoRps><Numero>" + envio.numeroRps + "</Numero><Serie>" + envio.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" + 
+          "<Rps><IdentificacaoRps><Numero>" + nota.numeroRps + "</Numero><Serie>" + nota.serieRps + "</Serie><Tipo>1</Tipo></IdentificacaoRps>" + 
           "<DataEmissao>" + dataExecucao + "</DataEmissao> <Status>0</Status></Rps>" +
-          "<Competencia>" + envio.competencia + "</Competencia>" +
+          "<Competencia>" + nota.competencia + "</Competencia>" +
           "<OptanteSimplesNacional>0</OptanteSimplesNacional>" +
           "<IncentivoFiscal>0</IncentivoFiscal>" +
           "</InfDeclaracaoPrestacaoServico>" +
