@@ -271,8 +271,8 @@ namespace plugins {
                             infServico.Rps.DataEmissao.ToString("yyyyMM") +            // 36 -  41
                             "000000000000000" +                                        // 42 -  56
                             NaturezaOperacao(infServico, envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio) +
-                            infServico.Rps.IdentificacaoRps.Numero.PadLeft(15, '0') +
-                            infServico.Rps.IdentificacaoRps.Serie.PadLeft(5, '0') +
+                            infServico.Rps.IdentificacaoRps.Numero.PadLeft(c_NumeroRPS_tam, '0') +
+                            infServico.Rps.IdentificacaoRps.Serie.PadLeft(c_Serie_tam, '0') +
                             "1" +
                             infServico.Rps.DataEmissao.ToString("dd/MM/yyyy") +
                             "100000000000000000000" +
@@ -600,7 +600,7 @@ namespace plugins {
         }
 
         /// <summary>
-        /// These widths must match the PadLeft widths used for number and series in MontaRegistro.
+        /// The widths of the RPS number and series that MontaRegistro writes and the query reads.
         /// </summary>
         private const int c_NumeroRPS_tam = 15;
         private const int c_Serie_tam = 5;
@@ -665,8 +665,8 @@ namespace plugins {
                         // 15-digit RPS number at 58..72 and the 5-digit series at 73..77. Every
                         // line in a return file must be at least 78 characters long, or Substring
                         // throws.
-                        if (((serie.PadLeft(c_Serie_tam, '0')) == sLinha.Substring(73, 5)) &&
-                            ((numero.PadLeft(c_NumeroRPS_tam, '0')) == sLinha.Substring(58, 15)))
+                        if (((serie.PadLeft(c_Serie_tam, '0')) == sLinha.Substring(73, c_Serie_tam)) &&
+                            ((numero.PadLeft(c_NumeroRPS_tam, '0')) == sLinha.Substring(58, c_NumeroRPS_tam)))
                         {
                             resposta = retornoConsultaLote(preencheDadosNota(sLinha), envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                             bAchou = true;
