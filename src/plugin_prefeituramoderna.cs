@@ -574,8 +574,7 @@ namespace plugins {
             // any literal '?' then become spaces, so each character stays one character and the
             // fixed widths are kept.
             StreamReader arqRead = new StreamReader(url + @"\temporario.txt");
-            string texto = "";
-            texto = arqRead.ReadToEnd();
+            string texto = arqRead.ReadToEnd();
 
             Byte[] bytes = System.Text.Encoding.ASCII.GetBytes(texto);
             string texto_convertido = System.Text.Encoding.ASCII.GetString(bytes);
@@ -616,12 +615,7 @@ namespace plugins {
                 System.IO.Directory.CreateDirectory(url + @"\" + dirRetorno);
             }
 
-            string[] arquivos = null;
-            string auxiliarArquivos;
-            auxiliarArquivos = envio.Arquivo;
-            arquivos = retornaArquivos(auxiliarArquivos);
-
-            if (!auxiliarArquivos.Contains(".")) auxiliarArquivos = auxiliarArquivos + ".txt";
+            string[] arquivos = retornaArquivos(envio.Arquivo);
 
             bool bAchou = false;
             string numero = "";
